@@ -36,7 +36,7 @@ namespace Ra3.Installer.Pages
                 }
             }
 
-            _ra3DownloadSize = double.Parse(_installFiles.FirstOrDefault(file => file.ID == "RA3").DownloadSizeMB);
+            _ra3DownloadSize = double.Parse(_installFiles.FirstOrDefault(file => file.ID == "RA3")?.DownloadSizeMB ?? "0");
             // With no movie file selected the size is 0. That value keeps the single-bar layout
             // later on.
             _ra3MovieDownloadSize = double.Parse(_installFiles.FirstOrDefault(file => file.ID == "RA3Movie")?.DownloadSizeMB ?? "0");
