@@ -147,6 +147,16 @@ namespace Ra3.Installer
                 // child process is separate, so it is killed here to stop the transfer; a null
                 // process is skipped.
                 CurrentAriaProcess?.Kill();
+                try
+                {
+                    // Kill only starts the termination, so this waits until aria2c has ended.
+                    CurrentAriaProcess?.WaitForExit();
+                }
+                catch (InvalidOperationException)
+                {
+                    // The download worker releases the process only after its own wait has
+                    // returned, so aria2c has ended here as well.
+                }
             }
 
             // This runs after aria2c has been stopped, so the recursive delete does not meet files
