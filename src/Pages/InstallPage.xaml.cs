@@ -309,6 +309,12 @@ namespace Ra3.Installer.Pages
                 if (calculatedMd5 != downloadedFile.MD5.ToLowerInvariant())
                 {
                     MessageBox.Show($"文件校验失败: {downloadedFile.Name}");
+                    // A complete file that fails the check is deleted, so the retry downloads it
+                    // again. A partial one keeps its .aria2 file, and aria2 resumes it.
+                    if (!File.Exists(filePath + ".aria2"))
+                    {
+                        File.Delete(filePath);
+                    }
                     StartNextDownload();
                     return;
                 }
