@@ -47,7 +47,16 @@ namespace Ra3.Installer.Pages
 
             if (_installQueue.Count > 0)
             {
-                StartNextDownload();
+                // NavigationService is still null while the constructor runs, so the queue starts
+                // once the frame has loaded the page. Loaded comes again on a theme change, so the
+                // handler removes itself.
+                RoutedEventHandler start = null;
+                start = (s, e) =>
+                {
+                    Loaded -= start;
+                    StartNextDownload();
+                };
+                Loaded += start;
             }
         }
 
