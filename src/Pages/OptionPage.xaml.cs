@@ -60,9 +60,9 @@ namespace Ra3.Installer.Pages
                 MessageBox.Show($"无法在安装路径写入文件，请重新选择一个文件夹！\n错误信息：\n{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
-            // Adds a 25% margin, so 4000 MB of selected files requires 5000 MB free. The cast
-            // below drops any fraction.
-            requiredSpaceMB = CalculateRequiredSpaceMB() * 1.25;
+            // Adds the same 50% margin as the size label, so 4000 MB of selected files requires
+            // 6000 MB free. The cast below drops any fraction.
+            requiredSpaceMB = CalculateRequiredSpaceMB() * 1.5;
             if (!HasEnoughSpace(Path.GetFullPath(InstallFolderTextBox.Text), (long)requiredSpaceMB))
             {
                 MessageBox.Show("磁盘空间不足，请选择一个空间足够的文件夹！", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
