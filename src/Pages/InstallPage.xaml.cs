@@ -375,6 +375,10 @@ namespace Ra3.Installer.Pages
                         {
                             process.Start();
                             process.WaitForExit();
+                            if (process.ExitCode != 0)
+                            {
+                                throw new Exception($"解压失败，7-Zip 退出代码: {process.ExitCode}");
+                            }
                         }
                     }
                     else if (action.Type == "Run")
