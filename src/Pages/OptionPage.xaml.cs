@@ -19,12 +19,12 @@ namespace Ra3.Installer.Pages
         {
             // The checkboxes change IsSelected on these file objects, and the size total reads
             // that value back.
-            var packages = App.InstallerData.Packages
+            var files = App.InstallerData.Packages
                 .Where(pkg => pkg.ID != "Redist") // 排除运行库包
                 .SelectMany(pkg => pkg.Files) // 合并文件列表
                 .ToList();
         
-            FileListBox.ItemsSource = packages; // 显示待安装游戏文件
+            FileListBox.ItemsSource = files; // 显示待安装游戏文件
             InstallFolderTextBox.Text = App.InstallFolder;
             // The handler ignores its arguments, so calling it with nulls just refreshes the size
             // label.
