@@ -451,14 +451,14 @@ namespace Ra3.Installer.Pages
                     });
                 }
 
-                var np = Path.GetFullPath(InstallerData.Real(_installQueue.Dequeue().DownloadPath));
+                var downloadedFilePath = Path.GetFullPath(InstallerData.Real(_installQueue.Dequeue().DownloadPath));
                 try
                 {
                     // The archive is kept when a debugger is attached. A later run then finds it
                     // with no .aria2 file and skips the download.
-                    if (File.Exists(np) && !Debugger.IsAttached)
+                    if (File.Exists(downloadedFilePath) && !Debugger.IsAttached)
                     {
-                        File.Delete(np);
+                        File.Delete(downloadedFilePath);
                     }
                 }
                 catch { }
