@@ -27,12 +27,12 @@ namespace Ra3.Installer.Pages
             _currentProgressBar = ProgressBarLeft;
 
             // Both folders must exist before any download or unpack writes into them.
-            var Folders = new[] { App.InstallFolder, App.DownloadFolder };
-            foreach (var Folder in Folders)
+            var folders = new[] { App.InstallFolder, App.DownloadFolder };
+            foreach (var folder in folders)
             {
-                if (!Directory.Exists(Folder))
+                if (!Directory.Exists(folder))
                 {
-                    Directory.CreateDirectory(Folder);
+                    Directory.CreateDirectory(folder);
                 }
             }
 
@@ -185,8 +185,8 @@ namespace Ra3.Installer.Pages
             string filePath = Path.GetFullPath(InstallerData.Real(file.DownloadPath));
             string tempFilePath = filePath + ".aria2";
 
-            var Folder = Directory.GetParent(filePath);
-            var FileName = Path.GetFileName(filePath);
+            var folder = Directory.GetParent(filePath);
+            var fileName = Path.GetFileName(filePath);
 
             // aria2 keeps its .aria2 control file until a download is complete. A target with no
             // control file is treated as already downloaded, and aria2 is not started.
@@ -198,7 +198,7 @@ namespace Ra3.Installer.Pages
             var startInfo = new ProcessStartInfo
             {
                 FileName = App.AriaProgramPath,
-                Arguments = App.BuildAriaArguments(file.DownloadUrl, Folder.ToString(), FileName, false, file.DownloadMethod),
+                Arguments = App.BuildAriaArguments(file.DownloadUrl, folder.ToString(), fileName, false, file.DownloadMethod),
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 CreateNoWindow = true,
