@@ -205,8 +205,7 @@ namespace Ra3.Installer.Pages
                 RedirectStandardError = true,
             };
 
-            var process = new Process { StartInfo = startInfo};
-            App.CurrentAriaProcess = process;
+            App.CurrentAriaProcess = new Process { StartInfo = startInfo };
             using (App.CurrentAriaProcess)
             {
                 App.CurrentAriaProcess.OutputDataReceived += (s, e) =>
@@ -301,8 +300,7 @@ namespace Ra3.Installer.Pages
                         byte[] hash = md5.ComputeHash(stream);
                         // 32 lowercase hex digits. The expected value is lowered too, so the
                         // comparison ignores case.
-                        string s = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
-                        md5Args.Result = s;
+                        md5Args.Result = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
                     }
                 }
             };

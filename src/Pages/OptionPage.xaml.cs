@@ -41,7 +41,6 @@ namespace Ra3.Installer.Pages
                 return;
             }
 
-            var requiredSpaceMB = 0.0;
             try
             {
                 if (!System.IO.Directory.Exists(installFolder))
@@ -62,7 +61,7 @@ namespace Ra3.Installer.Pages
             }
             // Adds the same 50% margin as the size label, so 4000 MB of selected files requires
             // 6000 MB free. The cast below drops any fraction.
-            requiredSpaceMB = CalculateRequiredSpaceMB() * 1.5;
+            var requiredSpaceMB = CalculateRequiredSpaceMB() * 1.5;
             if (!HasEnoughSpace(Path.GetFullPath(InstallFolderTextBox.Text), (long)requiredSpaceMB))
             {
                 MessageBox.Show("磁盘空间不足，请选择一个空间足够的文件夹！", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -83,8 +82,7 @@ namespace Ra3.Installer.Pages
                 // earlier value.
                 App.InstallFolder = installFolder;
                 
-                var navigationService = NavigationService;
-                navigationService.Navigate(new Uri("/Pages/InstallPage.xaml", UriKind.Relative));
+                NavigationService.Navigate(new Uri("/Pages/InstallPage.xaml", UriKind.Relative));
             }
 
             // 如果用户点击取消，则不进行跳转
