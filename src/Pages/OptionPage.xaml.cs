@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using System.IO; // 添加文件系统相关的命名空间
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Ra3.Installer.Models;
@@ -43,16 +43,16 @@ namespace Ra3.Installer.Pages
 
             try
             {
-                if (!System.IO.Directory.Exists(installFolder))
+                if (!Directory.Exists(installFolder))
                 {
-                    System.IO.Directory.CreateDirectory(installFolder);
+                    Directory.CreateDirectory(installFolder);
                 }
 
                 // Writing and deleting a probe file shows that the folder is writable. A folder
                 // created above stays even if later checks fail or the user cancels.
-                var tempFilePath = System.IO.Path.Combine(installFolder, "ra3-installer-temp.txt");
-                System.IO.File.WriteAllText(tempFilePath, "这是红色警戒3安装器用于检查文件夹权限的文件，可以放心删除。");
-                System.IO.File.Delete(tempFilePath);
+                var tempFilePath = Path.Combine(installFolder, "ra3-installer-temp.txt");
+                File.WriteAllText(tempFilePath, "这是红色警戒3安装器用于检查文件夹权限的文件，可以放心删除。");
+                File.Delete(tempFilePath);
             }
             catch (Exception ex)
             {
@@ -136,11 +136,11 @@ namespace Ra3.Installer.Pages
             TotalSizeLabel.Content = $"预计所需空间 {totalSize} MB";
             if (!HasEnoughSpace(Path.GetFullPath(InstallFolderTextBox.Text), totalSize))
             {
-                TotalSizeLabel.Foreground = System.Windows.Media.Brushes.Red;
+                TotalSizeLabel.Foreground = Brushes.Red;
             }
             else
             {
-                TotalSizeLabel.Foreground = System.Windows.Media.Brushes.White;
+                TotalSizeLabel.Foreground = Brushes.White;
             }
         }
         private bool IsEnglishCharactersOnly(string input)
